@@ -11,7 +11,7 @@ using System.Windows.Forms;
 
 internal static class CleanClientSetup
 {
-    const string PayloadHash = "378DBB4E4EA28D3AD29B972E791F5F508F7673524B891C68F7BE9D84A389D37E";
+    const string PayloadHash = "0D727547AF502A7A88BC1D8445E78AA2490C420086A907C22A2BE21680FBB0A6";
     static string Payload { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ClientData.zip"); } }
     static string Hash(string path) { using (var f=File.OpenRead(path)) using (var sha=SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(f)).Replace("-", ""); }
     static string SafePath(string root, string name)

@@ -11,7 +11,7 @@ internal static class Legends5165Settings
 {
     private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
     private static readonly string Root = AppDomain.CurrentDomain.BaseDirectory;
-    private static string SelectorHash = "3A377B5906F6E6237AEC991EF09F1686243804C219EB6AF6F9AA73DCDCF77B7C";
+    private static string SelectorHash = "FB09C912E6FF001FC00F49F5E32764BDC1C50AE2B10AE830A3F92854C7247701";
     /// <summary>
     /// Shown in the list. "1280x800" displays as "1280 x 800", and width 1024 is tagged as
     /// standard.
@@ -106,6 +106,7 @@ internal static class Legends5165Settings
             // launching. The finally block clears it, so a later "Save and play" click still
             // launches.
             onlySave.Click += delegate { saveOnly = true; save.PerformClick(); };
+            cancel.Click += delegate { form.Close(); };
             form.Controls.AddRange(new Control[] { label, list, help, save, onlySave, cancel });
             // Enter saves without launching the game.
             form.AcceptButton = onlySave; form.CancelButton = cancel;

@@ -23,11 +23,11 @@ static class Legends5165Play {
         // Only a 5165 PRD release gets the updater; any other version or channel returns without
         // installing.
         if (Convert.ToInt32(release["clientVersion"]) != 5165 || (string)release["channel"] != "PRD") return;
-        if (Hash(source) != "88B64FD175432BD2F147694517F115FAA0BEDCF86CA0373DBFA5526EBF5AA738") throw new Exception("Updater payload checksum mismatch. Close clients and retry the update.");
+        if (Hash(source) != "A57506B2919F2D1771500F79C4F2E442C41F0022467BD92B6BBA669610B03F7C") throw new Exception("Updater payload checksum mismatch. Close clients and retry the update.");
         string target = Path.Combine(Root, "Legends5165Updater.exe");
         // A target already carrying the expected hash counts as installed, so the copy and the
         // mutex wait are skipped.
-        if (File.Exists(target) && Hash(target) == "88B64FD175432BD2F147694517F115FAA0BEDCF86CA0373DBFA5526EBF5AA738") return;
+        if (File.Exists(target) && Hash(target) == "A57506B2919F2D1771500F79C4F2E442C41F0022467BD92B6BBA669610B03F7C") return;
         using (Mutex mutex = new Mutex(false, "Local\\Legends5165Updater")) {
             bool locked = false;
             // An abandoned mutex is still acquired by this thread, so it counts as locked and is
@@ -55,7 +55,7 @@ static class Legends5165Play {
                 }
                 // The hash is checked again after the swap, because the file in place could differ
                 // from the one that was copied in.
-                if (Hash(target) != "88B64FD175432BD2F147694517F115FAA0BEDCF86CA0373DBFA5526EBF5AA738") throw new Exception("Installed updater checksum mismatch.");
+                if (Hash(target) != "A57506B2919F2D1771500F79C4F2E442C41F0022467BD92B6BBA669610B03F7C") throw new Exception("Installed updater checksum mismatch.");
             } finally { if (locked) mutex.ReleaseMutex(); }
         }
     }
