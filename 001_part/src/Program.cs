@@ -11,7 +11,7 @@ using System.Windows.Forms;
 
 internal static class CleanClientSetup
 {
-    const string PayloadHash = "0D727547AF502A7A88BC1D8445E78AA2490C420086A907C22A2BE21680FBB0A6";
+    const string PayloadHash = "7E43B9113CBB43224C63A532384578890F8E78194B59E76BAE5D540D9552F77D";
     static string Payload { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ClientData.zip"); } }
     static string Hash(string path) { using (var f=File.OpenRead(path)) using (var sha=SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(f)).Replace("-", ""); }
     static string SafePath(string root, string name)

@@ -11,7 +11,7 @@ internal static class Legends5165Settings
 {
     private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
     private static readonly string Root = AppDomain.CurrentDomain.BaseDirectory;
-    private static string SelectorHash = "FB09C912E6FF001FC00F49F5E32764BDC1C50AE2B10AE830A3F92854C7247701";
+    private static string SelectorHash = "885C9C6EF3DB6ABA5E523F6A40DAB7291AF17872EEA9A237EFEAE88F1232F487";
     /// <summary>
     /// Shown in the list. "1280x800" displays as "1280 x 800", and width 1024 is tagged as
     /// standard.
