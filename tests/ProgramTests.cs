@@ -126,6 +126,20 @@ public class PlayTests
         Assert.Equal(0, launch.Code);
         Assert.Contains("Client loader stand-in", launch.Out);
         Assert.Equal(Client.Hash(Path.Combine(game, ".launcher/Legends5165Updater.exe")), Client.Hash(Path.Combine(game, "Legends5165Updater.exe")));
+
+        // A launch in this process (started with MONO_IOMAP=all, as the README says) must leave
+        // the launch mutex free for another thread.
+        Assert.Equal("all", Environment.GetEnvironmentVariable("MONO_IOMAP"));
+        var domain = AppDomain.CreateDomain("play", null, new AppDomainSetup { ApplicationBase = game + "/" });
+        using (var launching = new Mutex(false, "Local\\Legends5165ClientLaunch"))
+        {
+            Assert.Equal(0, domain.ExecuteAssembly(play));
+            bool free = false;
+            var other = new Thread(() => { free = launching.WaitOne(0); if (free) launching.ReleaseMutex(); });
+            other.Start(); other.Join();
+            Assert.True(free);
+        }
+        AppDomain.Unload(domain);
     }
 
     [Fact]

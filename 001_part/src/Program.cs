@@ -11,7 +11,7 @@ using System.Windows.Forms;
 
 internal static class CleanClientSetup
 {
-    const string PayloadHash = "7E43B9113CBB43224C63A532384578890F8E78194B59E76BAE5D540D9552F77D";
+    const string PayloadHash = "D9A64573DEA306EB22DACCA81ED9DB2114C2236030A7A9797772CDF8530FDF00";
     static string Payload { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ClientData.zip"); } }
     static string Hash(string path) { using (var f=File.OpenRead(path)) using (var sha=SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(f)).Replace("-", ""); }
     static string SafePath(string root, string name)

@@ -84,7 +84,7 @@ internal static class Legends5165Settings
                     {
                         // Both streams are read to the end before WaitForExit, so ExitCode is
                         // final and any output can go into the error message.
-                        string o = p.StandardOutput.ReadToEnd(), t = p.StandardError.ReadToEnd();
+                        var e = p.StandardError.ReadToEndAsync(); string o = p.StandardOutput.ReadToEnd(), t = e.Result;
                         p.WaitForExit();
                         if (p.ExitCode != 0) throw new InvalidOperationException("Could not apply resolution.\r\n" + t + o);
                     }

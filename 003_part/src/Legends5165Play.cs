@@ -92,10 +92,12 @@ static class Legends5165Play {
                 bool locked = false;
                 try { locked = mutex.WaitOne(20000); } catch (AbandonedMutexException) { locked = true; }
                 if (!locked) throw new Exception("Another client is starting. Try again shortly.");
-                InstallUpdater();
-                if (Process.GetProcessesByName("Conquer").Length >= 5) throw new Exception("Up to five Conquer clients can run at once. Close one before opening another.");
-                 ProcessStartInfo psi = new ProcessStartInfo(); psi.FileName = Path.Combine(Root, "Legends5165ParityPreview.exe"); psi.WorkingDirectory = Root; psi.UseShellExecute = true;
-                using (Process process = Process.Start(psi)) { process.WaitForExit(); if (process.ExitCode != 0) throw new Exception("The client loader could not start. Check its error message before trying again."); }
+                try {
+                    InstallUpdater();
+                    if (Process.GetProcessesByName("Conquer").Length >= 5) throw new Exception("Up to five Conquer clients can run at once. Close one before opening another.");
+                     ProcessStartInfo psi = new ProcessStartInfo(); psi.FileName = Path.Combine(Root, "Legends5165ParityPreview.exe"); psi.WorkingDirectory = Root; psi.UseShellExecute = true;
+                    using (Process process = Process.Start(psi)) { process.WaitForExit(); if (process.ExitCode != 0) throw new Exception("The client loader could not start. Check its error message before trying again."); }
+                } finally { mutex.ReleaseMutex(); }
             }
             return 0;
         } catch (Exception error) { if (verify) Console.Error.WriteLine(error.Message); else MessageBox.Show(error.Message, "Legends Reborn 5165", MessageBoxButtons.OK, MessageBoxIcon.Error); return 1; }
