@@ -14,11 +14,11 @@ function Put($path, $content) {
     if ($content -is [string]) { [IO.File]::WriteAllText($file, $content) } else { [IO.File]::WriteAllBytes($file, [byte[]]$content) }
 }
 if (Test-Path $client) { Remove-Item -Recurse -Force $client }
-Put 'Legends5165Settings.exe' ([IO.File]::ReadAllBytes((Built 002_part Legends5165Settings)))
-Put 'Legends5165Play.exe' ([IO.File]::ReadAllBytes((Built 003_part Legends5165Play)))
+Put 'Legends5165Settings.exe' ([IO.File]::ReadAllBytes((Built Legends5165Settings Legends5165Settings)))
+Put 'Legends5165Play.exe' ([IO.File]::ReadAllBytes((Built Legends5165Play Legends5165Play)))
 Put 'Legends5165ParityPreview.exe' ([IO.File]::ReadAllBytes((Built stubs/Legends5165ParityPreview Legends5165ParityPreview)))
 Put '.launcher/Legends5165Updater.exe' ([IO.File]::ReadAllBytes((Built stubs/Legends5165Updater Legends5165Updater)))
-Put 'Select-5165Resolution.ps1' ([IO.File]::ReadAllBytes((Join-Path $repo '002_part/src/Select-5165Resolution.ps1')))
+Put 'Select-5165Resolution.ps1' ([IO.File]::ReadAllBytes((Join-Path $repo 'Legends5165Settings/src/Select-5165Resolution.ps1')))
 Put 'Conquer.exe' "Stand-in for the game client: a placeholder that nothing here runs.`n"
 Put 'data/main/TitleBarBk1024.bmp' ([byte[]](66, 77, 58, 0, 0, 0, 0, 0, 0, 0, 54, 0, 0, 0, 40, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0, 0, 1, 0, 24, 0) + [byte[]]::new(24) + [byte[]](255, 255, 255, 0))
 Put '.native-preview-marker' ''
@@ -37,7 +37,7 @@ Copy-Item -Recurse (Join-Path $client '.native-preview/1024x768/ini') $client
 $paths = [string[]](Get-ChildItem -Recurse -File -Force $client | ForEach-Object { $_.FullName.Substring($client.Length + 1).Replace('\', '/') })
 [Array]::Sort($paths, [StringComparer]::Ordinal)
 $manifest = ConvertTo-Json -Compress @(foreach ($path in $paths) { [ordered]@{ path = $path; bytes = (Get-Item -Force (Join-Path $client $path)).Length; sha256 = Hash $path } })
-$payload = Join-Path (Split-Path (Built 001_part CleanClientSetup)) 'ClientData.zip'
+$payload = Join-Path (Split-Path (Built CleanClientSetup CleanClientSetup)) 'ClientData.zip'
 if (Test-Path $payload) { Remove-Item $payload }
 $zip = [IO.Compression.ZipFile]::Open($payload, 'Create')
 foreach ($path in @('client-manifest.json') + $paths) {
@@ -47,6 +47,6 @@ foreach ($path in @('client-manifest.json') + $paths) {
     $stream = $entry.Open(); $stream.Write($bytes, 0, $bytes.Length); $stream.Dispose()
 }
 $zip.Dispose()
-"PayloadHash (001_part/src/Program.cs): $((Get-FileHash -Algorithm SHA256 $payload).Hash)"
-"Updater hash (003_part/src/Legends5165Play.cs): $(Hash '.launcher/Legends5165Updater.exe')"
-"SelectorHash (002_part/src/Legends5165Settings.cs): $(Hash 'Select-5165Resolution.ps1')"
+"PayloadHash (CleanClientSetup/src/Program.cs): $((Get-FileHash -Algorithm SHA256 $payload).Hash)"
+"Updater hash (Legends5165Play/src/Legends5165Play.cs): $(Hash '.launcher/Legends5165Updater.exe')"
+"SelectorHash (Legends5165Settings/src/Legends5165Settings.cs): $(Hash 'Select-5165Resolution.ps1')"

@@ -12,7 +12,7 @@ using Xunit;
 static class Client
 {
     static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-    public static readonly string Setup = Built("001_part", "CleanClientSetup");
+    public static readonly string Setup = Built("CleanClientSetup", "CleanClientSetup");
     public static string Built(string folder, string name) { return Path.Combine(Repo, folder, "bin/Debug/net48", name + ".exe"); }
     public static string NewFolder() { return Path.Combine(Path.GetTempPath(), "legends5165-" + Guid.NewGuid().ToString("N")); }
     public static string Hash(string path) { using (var s = File.OpenRead(path)) using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(s)).Replace("-", ""); }

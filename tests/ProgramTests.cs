@@ -56,7 +56,7 @@ public class SettingsTests
     {
         string file = Client.NewFolder() + ".json";
         File.WriteAllText(file, json);
-        return Client.Mono(Path.GetTempPath(), Client.Built("002_part", "Legends5165Settings"), "--self-test \"" + file + "\"");
+        return Client.Mono(Path.GetTempPath(), Client.Built("Legends5165Settings", "Legends5165Settings"), "--self-test \"" + file + "\"");
     }
 
     [Fact]
