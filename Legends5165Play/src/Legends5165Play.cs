@@ -95,7 +95,7 @@ static class Legends5165Play {
                 try {
                     InstallUpdater();
                     if (Process.GetProcessesByName("Conquer").Length >= 5) throw new Exception("Up to five Conquer clients can run at once. Close one before opening another.");
-                     ProcessStartInfo psi = new ProcessStartInfo(); psi.FileName = Path.Combine(Root, "Legends5165ParityPreview.exe"); psi.WorkingDirectory = Root; psi.UseShellExecute = true;
+                    ProcessStartInfo psi = new ProcessStartInfo(); psi.FileName = Path.Combine(Root, "Legends5165ParityPreview.exe"); psi.WorkingDirectory = Root; psi.UseShellExecute = true;
                     using (Process process = Process.Start(psi)) { process.WaitForExit(); if (process.ExitCode != 0) throw new Exception("The client loader could not start. Check its error message before trying again."); }
                 } finally { mutex.ReleaseMutex(); }
             }
