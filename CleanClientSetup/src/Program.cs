@@ -11,7 +11,7 @@ using System.Windows.Forms;
 
 internal static class CleanClientSetup
 {
-    const string PayloadHash = "D9A64573DEA306EB22DACCA81ED9DB2114C2236030A7A9797772CDF8530FDF00";
+    const string PayloadHash = "162C1E71BE636D6E4887927980AAF679556CC4F2B70CC0E6BD7F20264DE65E12";
     static string Payload { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ClientData.zip"); } }
     static string Hash(string path) { using (var f=File.OpenRead(path)) using (var sha=SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(f)).Replace("-", ""); }
     static string SafePath(string root, string name)

@@ -63,10 +63,10 @@ internal static class Legends5165Settings
             if (list.SelectedIndex < 0 && list.Items.Count > 0) list.SelectedIndex = 0;
             var help = new Label { Text = "Choose once. Normal launches keep your saved window size.\r\nUse the Play shortcut (5165 updater) for normal launches.\r\nOnly sizes fitting your screen (" + wa.Width + " x " + wa.Height + ") are listed.\r\nClose Conquer before changing the size.", Location = new Point(22, 88), Size = new Size(465, 88) };
             var saveOnly = false;
-            var save = new Button { Text = "Save and play", Location = new Point(22, 187), Size = new Size(145, 34), Enabled = list.Items.Count>0 };
+            var saveAndPlay = new Button { Text = "Save and play", Location = new Point(22, 187), Size = new Size(145, 34), Enabled = list.Items.Count>0 };
             var onlySave = new Button { Text = "Save", Location = new Point(265, 187), Size = new Size(105, 34), Enabled = list.Items.Count>0 };
             var cancel = new Button { Text = "Cancel", Location = new Point(382, 187), Size = new Size(105, 34), DialogResult = DialogResult.Cancel };
-            save.Click += delegate
+            saveAndPlay.Click += delegate
             {
                 try
                 {
@@ -78,7 +78,7 @@ internal static class Legends5165Settings
                     if (Hash(helper) != SelectorHash) throw new InvalidOperationException("Settings helper hash differs. Reinstall the supplied settings update.");
                     // Both buttons stay disabled while the helper runs, which blocks a second
                     // click. The catch block turns them back on after a failure.
-                    save.Enabled = onlySave.Enabled = false;
+                    saveAndPlay.Enabled = onlySave.Enabled = false;
                     var psi = new ProcessStartInfo { FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell\\v1.0\\powershell.exe"), Arguments = "-NoProfile -ExecutionPolicy Bypass -File \"" + helper + "\" -Resolution " + chosen.Name, WorkingDirectory = Root, UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
                     using (var p = Process.Start(psi))
                     {
@@ -99,15 +99,15 @@ internal static class Legends5165Settings
                     else Process.Start(new ProcessStartInfo { FileName = Path.Combine(Root, File.Exists(Path.Combine(Root, "Legends5165Updater.exe")) ? "Legends5165Updater.exe" : "Legends5165Play.exe"), WorkingDirectory = Root, UseShellExecute = true });
                     form.Close();
                 }
-                catch (Exception ex) { MessageBox.Show(form, ex.Message, "Legends Reborn Settings", MessageBoxButtons.OK, MessageBoxIcon.Error); save.Enabled = onlySave.Enabled = true; }
+                catch (Exception ex) { MessageBox.Show(form, ex.Message, "Legends Reborn Settings", MessageBoxButtons.OK, MessageBoxIcon.Error); saveAndPlay.Enabled = onlySave.Enabled = true; }
                 finally { saveOnly = false; }
             };
             // Setting the flag before PerformClick makes the shared handler save without
             // launching. The finally block clears it, so a later "Save and play" click still
             // launches.
-            onlySave.Click += delegate { saveOnly = true; save.PerformClick(); };
+            onlySave.Click += delegate { saveOnly = true; saveAndPlay.PerformClick(); };
             cancel.Click += delegate { form.Close(); };
-            form.Controls.AddRange(new Control[] { label, list, help, save, onlySave, cancel });
+            form.Controls.AddRange(new Control[] { label, list, help, saveAndPlay, onlySave, cancel });
             // Enter saves without launching the game.
             form.AcceptButton = onlySave; form.CancelButton = cancel;
             Application.Run(form);
